@@ -159,7 +159,7 @@ namespace XmlSigner.Core
                 }
                 if (port <= Configuration.PortRangeEnd)
                 {
-                    var wb = new WebHttpBinding();
+                    var wb = new WebHttpBinding(WebHttpSecurityMode.Transport);
                     wb.TransferMode = TransferMode.Buffered;
                     wb.Security.Mode = WebHttpSecurityMode.Transport;
                     wb.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
@@ -168,7 +168,7 @@ namespace XmlSigner.Core
                     {
                         client.Endpoint.EndpointBehaviors.Add(new WebHttpBehavior()
                         {
-                            DefaultBodyStyle = WebMessageBodyStyle.Wrapped,
+                            DefaultBodyStyle = WebMessageBodyStyle.Bare,
                             DefaultOutgoingRequestFormat = WebMessageFormat.Json,
                             HelpEnabled = true
                         });

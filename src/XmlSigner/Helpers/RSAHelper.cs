@@ -15,6 +15,11 @@ namespace XmlSigner
 
 		private const string _providerNameXP = "Microsoft Enhanced RSA and AES Cryptographic Provider (Prototype)";
 
+		public enum ProviderType
+		{
+			PROV_RSA_AES = 24
+		}
+
 		public static RSACryptoServiceProvider GetRSACryptoServiceProviderWithContext(X509Certificate2 xCert, string provName)
 		{
 			var parameters = new CspParameters();

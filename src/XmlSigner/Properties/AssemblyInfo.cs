@@ -32,3 +32,6 @@ using System.Runtime.InteropServices;
 // используя "*", как показано ниже:
 [assembly: AssemblyVersion("1.9.0.0")]
 [assembly: AssemblyFileVersion("1.9.0.0")]
+
+// Настройка log4net из конфигурационного файла приложения
+[assembly: log4net.Config.XmlConfigurator]

@@ -24,7 +24,7 @@ namespace XmlSigner
 
                 ServiceEndpoint webEndpoint = AddServiceEndpoint(
                     endpointType,
-                    new WebHttpBinding
+                    new WebHttpBinding(baseAddress.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase) ? WebHttpSecurityMode.Transport : WebHttpSecurityMode.None)
                     {
 	                    MaxBufferSize = _50_MEGABYTES,
 	                    MaxBufferPoolSize = _512_KILOBYTES,
