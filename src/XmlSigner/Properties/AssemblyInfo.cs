@@ -35,3 +35,4 @@ using System.Runtime.InteropServices;
 
 // Настройка log4net из конфигурационного файла приложения
 [assembly: log4net.Config.XmlConfigurator]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("XmlSigner.Tests")]

@@ -1,0 +1,99 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace XmlSigner.Tests
+{
+    /// <summary>
+    /// Test data and set-up shared by the tests: certificates, the user's store, https on port 1235, free ports
+    /// </summary>
+    internal static class TestEnvironment
+    {
+        public static readonly string BaseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+
+        public static X509Certificate2 Load(string name)
+        {
+            return new X509Certificate2(Path.Combine(BaseDirectory, "Certificates", name + ".pfx"), "test",
+                X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+        }
+
+        /// <summary>
+        /// Puts the two RSA test certificates with their keys into the current user's personal store
+        /// </summary>
+        public static X509Certificate2[] InstallSigningCertificates()
+        {
+            var certificates = new[] { Load("rsa1"), Load("rsa2") };
+            using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                foreach (var certificate in certificates)
+                {
+                    store.Add(certificate);
+                }
+            }
+            return certificates;
+        }
+
+        /// <summary>
+        /// Makes the localhost certificate of port 1235 with the project's script when it is missing
+        /// </summary>
+        public static void EnsureHttps1235()
+        {
+            var home = Environment.GetEnvironmentVariable("HOME");
+            if (File.Exists(Path.Combine(home, ".config/.mono/httplistener/1235.pvk")) &&
+                Directory.Exists(Path.Combine(home, ".config/.mono/new-certs/Trust")))
+            {
+                return;
+            }
+            Run("bash", Path.Combine(BaseDirectory, "https-cert.sh") + " 1235").WaitForExit();
+        }
+
+        public static Process Run(string fileName, string arguments, Action<ProcessStartInfo> setUp = null)
+        {
+            var startInfo = new ProcessStartInfo(fileName, arguments) { UseShellExecute = false };
+            setUp?.Invoke(startInfo);
+            return Process.Start(startInfo);
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Opens the service host as Program.Main does: on a thread with no synchronization context
+        /// </summary>
+        public static CORSEnabledServiceHost OpenHost(string address)
+        {
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            try
+            {
+                var host = new CORSEnabledServiceHost(typeof(SignService), typeof(ISignService), new Uri(address));
+                host.Open();
+                return host;
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        public static HttpClient Client()
+        {
+            return new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
+        }
+    }
+}
