@@ -68,27 +68,31 @@ namespace XmlSigner.Tests
         }
 
         /// <summary>
-        /// Waits for the certificate window, hands it to the action on its own thread and answers the thumbprints it lists
+        /// Waits for the certificate window to list the certificates, hands it to the action on its own thread
+        /// and answers the thumbprints it lists
         /// </summary>
         private static string[] OnForm(Action<CertificateBackgroundForm, ListView> action)
         {
             for (var i = 0; i < 300; i++)
             {
+                string[] listed = null;
                 var form = Application.OpenForms.OfType<CertificateBackgroundForm>().FirstOrDefault(x => x.Visible);
-                if (form != null)
+                form?.Invoke((MethodInvoker)(() =>
                 {
-                    string[] listed = null;
-                    form.Invoke((MethodInvoker)(() =>
+                    var list = Find<ListView>(form, "certificatesListView");
+                    listed = list.Items.Cast<ListViewItem>().Select(x => ((X509Certificate2)x.Tag).Thumbprint).ToArray();
+                    if (listed.Length > 0)
                     {
-                        var list = Find<ListView>(form, "certificatesListView");
-                        listed = list.Items.Cast<ListViewItem>().Select(x => ((X509Certificate2)x.Tag).Thumbprint).ToArray();
                         action(form, list);
-                    }));
+                    }
+                }));
+                if (listed?.Length > 0)
+                {
                     return listed;
                 }
                 Thread.Sleep(100);
             }
-            throw new TimeoutException("The certificate window did not open");
+            throw new TimeoutException("The certificate window did not list the certificates");
         }
 
         private static void Choose(CertificateBackgroundForm form, ListView list, X509Certificate2 certificate)

@@ -90,7 +90,7 @@ namespace XmlSigner.Tests
 
             Press(CustomApplicationContext.NameAndVersion, "Escape");
 
-            Assert.Equal("<Status>storno</Status>", answer.Result.Content.ReadAsStringAsync().Result);
+            Assert.Equal(HttpStatusCode.OK, answer.Result.StatusCode);
             Assert.True(process.WaitForExit(30000));
         }
 

@@ -27,19 +27,16 @@ namespace XmlSigner.Tests
 
         /// <summary>
         /// Puts the two RSA test certificates with their keys into the current user's personal store
+        /// (Mono's X509Store.Add keeps no key: certmgr does)
         /// </summary>
         public static X509Certificate2[] InstallSigningCertificates()
         {
-            var certificates = new[] { Load("rsa1"), Load("rsa2") };
-            using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            foreach (var name in new[] { "rsa1", "rsa2" })
             {
-                store.Open(OpenFlags.ReadWrite);
-                foreach (var certificate in certificates)
-                {
-                    store.Add(certificate);
-                }
+                Run("certmgr", "-add -c -p test My " + Path.Combine(BaseDirectory, "Certificates", name + ".pfx"),
+                    startInfo => startInfo.RedirectStandardOutput = true).WaitForExit();
             }
-            return certificates;
+            return new[] { Load("rsa1"), Load("rsa2") };
         }
 
         /// <summary>
