@@ -9,10 +9,14 @@ mkdir -p "$dir"
 tmp=$(mktemp -d)
 trap 'rm -rf "$tmp"' EXIT
 for port in "${@:-1235}"; do
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
-        -addext subjectAltName=DNS:localhost,IP:127.0.0.1 \
-        -keyout "$tmp/key.pem" -out "$tmp/cert.pem" 2>/dev/null
-    openssl x509 -in "$tmp/cert.pem" -outform DER -out "$dir/$port.cer"
-    openssl rsa -in "$tmp/key.pem" -outform PVK -pvk-none -out "$dir/$port.pvk" 2>/dev/null
+    # a certificate already made is kept: the trust stores would not take a second one of the same name
+    if [ ! -f "$dir/$port.cer" ] || [ ! -f "$dir/$port.pvk" ]; then
+        openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
+            -addext subjectAltName=DNS:localhost,IP:127.0.0.1 \
+            -keyout "$tmp/key.pem" -out "$tmp/cert.pem" 2>/dev/null
+        openssl x509 -in "$tmp/cert.pem" -outform DER -out "$dir/$port.cer"
+        openssl rsa -in "$tmp/key.pem" -outform PVK -pvk-none -out "$dir/$port.pvk" 2>/dev/null
+    fi
+    openssl x509 -inform DER -in "$dir/$port.cer" -out "$tmp/cert.pem"
     cert-sync --user "$tmp/cert.pem" >/dev/null
 done
