@@ -27,21 +27,14 @@ namespace XmlSigner.Tests
             }
         }
 
+        /// <summary>
+        /// Sorts the six certificates, given shuffled, with the MRU comparer and answers their numbers
+        /// </summary>
         private int[] Sorted()
         {
             var list = new[] { 6, 3, 1, 5, 2, 4 }.Select(number => certificates[number - 1]).ToList();
             list.Sort(CertificatesMRUList.COMPARER);
-            return list.Select(certificate => See(certificate)).ToArray();
-        }
-
-        private int See(X509Certificate2 certificate)
-        {
-            return Where(certificate) + 1;
-        }
-
-        private int Where(X509Certificate2 certificate)
-        {
-            return System.Array.IndexOf(certificates, certificate);
+            return list.Select(certificate => System.Array.IndexOf(certificates, certificate) + 1).ToArray();
         }
 
         [Fact]

@@ -146,6 +146,8 @@ namespace XmlSigner.Tests
             Assert.Equal("http://www.w3.org/2001/04/xmldsig-more#rsa-sha512", signedXml.SignatureMethod);
             Assert.Equal(certificate.Thumbprint, signedXml.KeyInfo.OfType<KeyInfoX509Data>().Single().Certificates.Cast<X509Certificate2>().Single().Thumbprint);
             Assert.Equal(1, doc.GetElementsByTagName("QualifyingProperties", "http://uri.etsi.org/01903/v1.3.2#").Count);
+            Assert.All(signedXml.SignedInfo.References.Cast<Reference>(),
+                reference => Assert.Equal("http://www.w3.org/2001/04/xmlenc#sha512", reference.DigestMethod));
         }
 
         [Fact]
@@ -153,19 +155,19 @@ namespace XmlSigner.Tests
         {
             var answer = Post("signNoDialog", "<doc/>");
             var documentShown = true;
-            var closedWithoutCertificate = true;
+            var resultWithoutCertificate = DialogResult.OK;
             OnForm((form, list) =>
             {
                 documentShown = Find<Panel>(form, "documentPanel").Visible;
                 list.SelectedItems.Clear();
                 Find<Button>(form, "okButton").PerformClick();
-                closedWithoutCertificate = !form.Visible;
+                resultWithoutCertificate = form.DialogResult;
                 Find<Button>(form, "cancelButton").PerformClick();
             });
 
             Assert.Equal("<Status>storno</Status>", answer.Result);
             Assert.False(documentShown);
-            Assert.False(closedWithoutCertificate);
+            Assert.Equal(DialogResult.None, resultWithoutCertificate);
         }
 
         [Fact]
