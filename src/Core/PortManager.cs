@@ -161,7 +161,6 @@ namespace XmlSigner.Core
                 {
                     var wb = new WebHttpBinding(WebHttpSecurityMode.Transport);
                     wb.TransferMode = TransferMode.Buffered;
-                    wb.Security.Mode = WebHttpSecurityMode.Transport;
                     wb.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
                     var ep = new EndpointAddress(ADDRESS_1235);
                     using (var client = new ServiceClient<ISignService>(wb, ep))

@@ -44,11 +44,6 @@ namespace XmlSigner
                 webEndpoint.Behaviors.Add(new MyWebHttpBehavior(new WebHttpBehavior()));
 
                 WebHttpBinding webHttpBinding = (WebHttpBinding)webEndpoint.Binding;
-                if (baseAddress.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase))
-                {
-                    webHttpBinding.Security.Mode = WebHttpSecurityMode.Transport;
-                }
-
                 webHttpBinding.ContentTypeMapper = new MyContentTypeMapper(webHttpBinding.ContentTypeMapper);
             }
         }
