@@ -22,9 +22,7 @@ namespace XmlSigner.Tests
 
         public ServiceHostFixture()
         {
-            host = new CORSEnabledServiceHost(typeof(SignService), typeof(ISignService), new Uri(Address));
-            host.Description.Endpoints[0].Behaviors.Add(this);
-            host.Open();
+            host = TestEnvironment.OpenHost(Address, opening => opening.Description.Endpoints[0].Behaviors.Add(this));
         }
 
         public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)

@@ -72,13 +72,14 @@ namespace XmlSigner.Tests
         /// <summary>
         /// Opens the service host as Program.Main does: on a thread with no synchronization context
         /// </summary>
-        public static CORSEnabledServiceHost OpenHost(string address)
+        public static CORSEnabledServiceHost OpenHost(string address, Action<CORSEnabledServiceHost> setUp = null)
         {
             var previous = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(null);
             try
             {
                 var host = new CORSEnabledServiceHost(typeof(SignService), typeof(ISignService), new Uri(address));
+                setUp?.Invoke(host);
                 host.Open();
                 return host;
             }
