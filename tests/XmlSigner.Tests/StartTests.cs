@@ -33,11 +33,11 @@ namespace XmlSigner.Tests
         }
 
         /// <summary>
-        /// Waits for the window of that title and presses the key in it
+        /// Waits for the window of that title to be shown and presses the key in it
         /// </summary>
         private static void Press(string title, string key)
         {
-            var xdotool = TestEnvironment.Run("timeout", "60 xdotool search --sync --name \"^" + title + "$\" windowfocus --sync key " + key);
+            var xdotool = TestEnvironment.Run("timeout", "60 xdotool search --sync --onlyvisible --name \"^" + title + "$\" windowfocus --sync key " + key);
             xdotool.WaitForExit();
             Assert.Equal(0, xdotool.ExitCode);
         }
