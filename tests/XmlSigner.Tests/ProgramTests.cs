@@ -159,7 +159,10 @@ namespace XmlSigner.Tests
             OnForm((form, list) =>
             {
                 documentShown = Find<Panel>(form, "documentPanel").Visible;
-                list.SelectedItems.Clear();
+                foreach (ListViewItem item in list.Items)
+                {
+                    item.Selected = false;
+                }
                 Find<Button>(form, "okButton").PerformClick();
                 resultWithoutCertificate = form.DialogResult;
                 Find<Button>(form, "cancelButton").PerformClick();

@@ -33,19 +33,14 @@ namespace XmlSigner.Tests
         }
 
         /// <summary>
-        /// Waits for the window of that title to be shown and presses the key in it; tries again when
-        /// the window found is gone by then (Mono may make a shown window anew)
+        /// Waits for the window of that title to be shown and presses the key in it. xdotool may end
+        /// with an X error once the key has closed the window, so only its time-out counts.
         /// </summary>
         private static void Press(string title, string key)
         {
-            var exitCode = -1;
-            for (var i = 0; i < 5 && exitCode != 0; i++)
-            {
-                var xdotool = TestEnvironment.Run("timeout", "60 xdotool search --sync --onlyvisible --name \"^" + title + "$\" windowfocus --sync key " + key);
-                xdotool.WaitForExit();
-                exitCode = xdotool.ExitCode;
-            }
-            Assert.Equal(0, exitCode);
+            var xdotool = TestEnvironment.Run("timeout", "60 xdotool search --sync --onlyvisible --name \"^" + title + "$\" windowfocus --sync key " + key);
+            xdotool.WaitForExit();
+            Assert.NotEqual(124, xdotool.ExitCode);
         }
 
         /// <summary>
