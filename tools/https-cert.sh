@@ -1,6 +1,6 @@
 #!/bin/bash
-# Makes a localhost certificate for Mono's HttpListener on each port given (1235 by default):
-# ~/.config/.mono/httplistener/N.cer and N.pvk, and adds it to Mono's user Trust stores
+# Makes one localhost certificate for Mono's HttpListener, the one of port 1235, for each port given
+# (1235 by default): ~/.config/.mono/httplistener/N.cer and N.pvk, and adds it to Mono's user Trust stores
 # (cert-sync: the legacy store that certmgr writes, and the one of Mono's BTLS, which checks
 # the https calls), so that XmlSigner's own https client call to https://localhost:1235/ is trusted.
 set -e
@@ -8,15 +8,21 @@ dir="$HOME/.config/.mono/httplistener"
 mkdir -p "$dir"
 tmp=$(mktemp -d)
 trap 'rm -rf "$tmp"' EXIT
+# one certificate for all ports, the one of 1235: cert-sync makes the trust list the one it is given,
+# and in BTLS's store every CN=localhost certificate has the same file name
+if [ ! -f "$dir/1235.cer" ] || [ ! -f "$dir/1235.pvk" ]; then
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
+        -addext subjectAltName=DNS:localhost,IP:127.0.0.1 \
+        -keyout "$tmp/key.pem" -out "$tmp/cert.pem" 2>/dev/null
+    openssl x509 -in "$tmp/cert.pem" -outform DER -out "$dir/1235.cer"
+    openssl rsa -in "$tmp/key.pem" -outform PVK -pvk-none -out "$dir/1235.pvk" 2>/dev/null
+fi
 for port in "${@:-1235}"; do
     # a certificate already made is kept: the trust stores would not take a second one of the same name
     if [ ! -f "$dir/$port.cer" ] || [ ! -f "$dir/$port.pvk" ]; then
-        openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
-            -addext subjectAltName=DNS:localhost,IP:127.0.0.1 \
-            -keyout "$tmp/key.pem" -out "$tmp/cert.pem" 2>/dev/null
-        openssl x509 -in "$tmp/cert.pem" -outform DER -out "$dir/$port.cer"
-        openssl rsa -in "$tmp/key.pem" -outform PVK -pvk-none -out "$dir/$port.pvk" 2>/dev/null
+        cp "$dir/1235.cer" "$dir/$port.cer"
+        cp "$dir/1235.pvk" "$dir/$port.pvk"
     fi
-    openssl x509 -inform DER -in "$dir/$port.cer" -out "$tmp/cert.pem"
-    cert-sync --user "$tmp/cert.pem" >/dev/null
 done
+openssl x509 -inform DER -in "$dir/1235.cer" -out "$tmp/cert.pem"
+cert-sync --user "$tmp/cert.pem" >/dev/null
