@@ -9,7 +9,8 @@ mkdir -p "$dir"
 tmp=$(mktemp -d)
 trap 'rm -rf "$tmp"' EXIT
 # one certificate for all ports, the one of 1235: cert-sync makes the trust list the one it is given,
-# and in BTLS's store every CN=localhost certificate has the same file name
+# and in BTLS's store every CN=localhost certificate has the same file name; a certificate already made
+# is kept: the trust stores would not take a second one of the same name
 if [ ! -f "$dir/1235.cer" ] || [ ! -f "$dir/1235.pvk" ]; then
     openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
         -addext subjectAltName=DNS:localhost,IP:127.0.0.1 \
@@ -18,7 +19,7 @@ if [ ! -f "$dir/1235.cer" ] || [ ! -f "$dir/1235.pvk" ]; then
     openssl rsa -in "$tmp/key.pem" -outform PVK -pvk-none -out "$dir/1235.pvk" 2>/dev/null
 fi
 for port in "${@:-1235}"; do
-    # a certificate already made is kept: the trust stores would not take a second one of the same name
+    # a port that has its certificate keeps it
     if [ ! -f "$dir/$port.cer" ] || [ ! -f "$dir/$port.pvk" ]; then
         cp "$dir/1235.cer" "$dir/$port.cer"
         cp "$dir/1235.pvk" "$dir/$port.pvk"
