@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using Xunit;
 
@@ -104,6 +106,27 @@ namespace XmlSigner.Tests
 
             Assert.True(process.WaitForExit(30000));
             Assert.DoesNotContain("FATAL", File.ReadAllText(Path.Combine(folder, "XmlSigner/XmlSigner.log")));
+        }
+
+        /// <summary>
+        /// The script replaces a key kept from before that Mono's HttpListener cannot serve: loaded as the
+        /// listener loads it, such a key leaves the certificate without its private key
+        /// </summary>
+        [Fact]
+        public void HttpsCertScript_ReplacesAKeyThatMonoCannotServe()
+        {
+            var listener = Directory.CreateDirectory(Path.Combine(folder, ".config/.mono/httplistener")).FullName;
+            File.Copy(Path.Combine(TestEnvironment.BaseDirectory, "Certificates", "short-key.cer"), Path.Combine(listener, "1235.cer"));
+            File.Copy(Path.Combine(TestEnvironment.BaseDirectory, "Certificates", "short-key.pvk"), Path.Combine(listener, "1235.pvk"));
+
+            TestEnvironment.Run("bash", Path.Combine(TestEnvironment.BaseDirectory, "https-cert.sh"),
+                startInfo => startInfo.EnvironmentVariables["HOME"] = folder).WaitForExit();
+
+            var key = Type.GetType("Mono.Security.Authenticode.PrivateKey, Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756")
+                .GetMethod("CreateFromFile", new[] { typeof(string) }).Invoke(null, new object[] { Path.Combine(listener, "1235.pvk") });
+            var certificate = new X509Certificate2(Path.Combine(listener, "1235.cer"))
+                .CopyWithPrivateKey((RSA)key.GetType().GetProperty("RSA").GetValue(key));
+            Assert.True(certificate.HasPrivateKey);
         }
 
         [Fact]
