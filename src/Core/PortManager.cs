@@ -113,6 +113,8 @@ namespace XmlSigner.Core
                 _portMutex.ReleaseMutex();
             if (_locked)
                 GlobalUnlock();
+            _portHost = _host1235 = null;
+            _host1235Mutex = _portMutex = null;
         }
 
 		public static bool FindAlreadyRunningLocalInstance(ref int port)
@@ -202,6 +204,12 @@ namespace XmlSigner.Core
             try
             {
                 GlobalLock();
+                // the port registration has already started this session's port host
+                if (_portHost != null)
+                {
+                    port = _portHost.BaseAddresses[0].Port;
+                    return true;
+                }
                 return StartNewServiceHost(out port);
             }
             finally
