@@ -12,13 +12,13 @@ trap 'rm -rf "$tmp"' EXIT
 # and in BTLS's store every CN=localhost certificate has the same file name; a certificate already made
 # is kept: the trust stores would not take a second one of the same name. Mono's TLS (BTLS) refuses a key
 # whose private exponent, exponents or coefficient is shorter than its length (it keeps a leading zero byte):
-# such a key is made anew, else every https connection is reset
+# such a key is made anew, or replaced by the one of 1235, else every https connection is reset
 full_key() {
-    openssl rsa -inform PVK -in "$dir/1235.pvk" -text -noout 2>/dev/null | awk '/^[a-z]/ { name = $1 }
+    openssl rsa -inform PVK -in "$1" -text -noout 2>/dev/null | awk '/^[a-z]/ { name = $1 }
         /^    / { gsub(/[ :]/, ""); bytes[name] += length($0) / 2 }
         END { exit !(bytes["privateExponent:"] >= 256 && bytes["exponent1:"] >= 128 && bytes["exponent2:"] >= 128 && bytes["coefficient:"] >= 128) }'
 }
-while [ ! -f "$dir/1235.cer" ] || ! full_key; do
+while [ ! -f "$dir/1235.cer" ] || ! full_key "$dir/1235.pvk"; do
     openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
         -addext subjectAltName=DNS:localhost,IP:127.0.0.1 \
         -keyout "$tmp/key.pem" -out "$tmp/cert.pem" 2>/dev/null
@@ -26,8 +26,8 @@ while [ ! -f "$dir/1235.cer" ] || ! full_key; do
     openssl rsa -in "$tmp/key.pem" -outform PVK -pvk-none -out "$dir/1235.pvk" 2>/dev/null
 done
 for port in "${@:-1235}"; do
-    # a port that has its certificate keeps it
-    if [ ! -f "$dir/$port.cer" ] || [ ! -f "$dir/$port.pvk" ]; then
+    # a port that has its certificate keeps it, if Mono can load its key
+    if [ ! -f "$dir/$port.cer" ] || ! full_key "$dir/$port.pvk"; then
         cp "$dir/1235.cer" "$dir/$port.cer"
         cp "$dir/1235.pvk" "$dir/$port.pvk"
     fi
