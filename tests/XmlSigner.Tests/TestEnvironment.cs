@@ -40,16 +40,10 @@ namespace XmlSigner.Tests
         }
 
         /// <summary>
-        /// Makes the localhost certificate of port 1235 with the project's script when it is missing
+        /// Makes the localhost certificate of port 1235 with the project's script, or a new one where Mono cannot load its key
         /// </summary>
         public static void EnsureHttps1235()
         {
-            var home = Environment.GetEnvironmentVariable("HOME");
-            if (File.Exists(Path.Combine(home, ".config/.mono/httplistener/1235.pvk")) &&
-                Directory.Exists(Path.Combine(home, ".config/.mono/new-certs/Trust")))
-            {
-                return;
-            }
             Run("bash", Path.Combine(BaseDirectory, "https-cert.sh") + " 1235").WaitForExit();
         }
 
