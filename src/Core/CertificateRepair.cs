@@ -46,7 +46,7 @@ namespace XmlSigner.Core
                     return;
                 }
 
-                if (csp.Equals(RSAHelper.GetAdhancedCPSName(), StringComparison.OrdinalIgnoreCase) && type == (int)RSAHelper.ProviderType.PROV_RSA_AES)
+                if (csp.Equals(RSAHelper.GetEnhancedCSPName(), StringComparison.OrdinalIgnoreCase) && type == (int)RSAHelper.ProviderType.PROV_RSA_AES)
                 {
                     return;
                 }
@@ -55,7 +55,7 @@ namespace XmlSigner.Core
                 {
                     store.Open(OpenFlags.ReadWrite | OpenFlags.MaxAllowed);
                     cert.PrivateKey = RSAHelper.GetRSACryptoServiceProviderWithContext(
-                        cert, RSAHelper.GetAdhancedCPSName()
+                        cert, RSAHelper.GetEnhancedCSPName()
                     );
                     store.Add(cert);
                     store.Close();

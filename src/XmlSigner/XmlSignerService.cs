@@ -262,7 +262,7 @@ namespace XmlSigner
 			try
 			{
 				SignatureAlgorithm algorithm = SignatureAlgorithm.SHA512;
-				bool noXades = false;
+				bool applyXAdESBES = false;
 
 				if (request.Properties[HttpRequestMessageProperty.Name] != null)
 				{
@@ -288,7 +288,7 @@ namespace XmlSigner
 					if (parsedQueryRequest["xades"] != null)
 					{
 						var xades = parsedQueryRequest["xades"].ToLower();
-						noXades = xades.Equals("bes") || xades.Equals("b");
+						applyXAdESBES = xades.Equals("bes") || xades.Equals("b");
 					}
 				}
 
@@ -353,7 +353,7 @@ namespace XmlSigner
 					}
 
 					XmlCrypto crypto = new XmlCrypto();
-					crypto.Sign(doc, algorithm, context.Certificate, noXades);
+					crypto.Sign(doc, algorithm, context.Certificate, applyXAdESBES);
 				}
 				else
 				{

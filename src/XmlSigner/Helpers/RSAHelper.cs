@@ -43,7 +43,7 @@ namespace XmlSigner
 			return new RSACryptoServiceProvider(parameters);
 		}
 
-		public static string GetAdhancedCPSName()
+		public static string GetEnhancedCSPName()
 		{
 			string result = "Microsoft Enhanced RSA and AES Cryptographic Provider";
 			if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major == 5 && Environment.OSVersion.Version.Minor == 1 && Environment.Version.Major == 2)
@@ -72,8 +72,8 @@ namespace XmlSigner
 		private static bool GetPrivateKeyInfo(SafeCertContextHandle safeCertContext, ref CspParameters parameters)
 		{
 			var safeLocalAllocHandle = SafeLocalAllocHandle.InvalidHandle;
-			var num = 0u;
-			if (!CertGetCertificateContextProperty(safeCertContext, 2u, safeLocalAllocHandle, ref num))
+			var size = 0u;
+			if (!CertGetCertificateContextProperty(safeCertContext, 2u, safeLocalAllocHandle, ref size))
 			{
 				if (Marshal.GetLastWin32Error() != -2146885628)
 				{
@@ -81,8 +81,8 @@ namespace XmlSigner
 				}
 				return false;
 			}
-			safeLocalAllocHandle = LocalAlloc2(0u, new IntPtr(num));
-			if (!CertGetCertificateContextProperty(safeCertContext, 2u, safeLocalAllocHandle, ref num))
+			safeLocalAllocHandle = LocalAlloc2(0u, new IntPtr(size));
+			if (!CertGetCertificateContextProperty(safeCertContext, 2u, safeLocalAllocHandle, ref size))
 			{
 				if (Marshal.GetLastWin32Error() != -2146885628)
 				{
@@ -90,12 +90,12 @@ namespace XmlSigner
 				}
 				return false;
 			}
-			var obj = (CRYPT_KEY_PROV_INFO)Marshal.PtrToStructure(safeLocalAllocHandle.DangerousGetHandle(), typeof(CRYPT_KEY_PROV_INFO));
-			parameters.ProviderName = obj.pwszProvName;
-			parameters.KeyContainerName = obj.pwszContainerName;
-			parameters.ProviderType = (int)obj.dwProvType;
-			parameters.KeyNumber = (int)obj.dwKeySpec;
-			parameters.Flags = (((obj.dwFlags & 0x20) != 32) ? CspProviderFlags.NoFlags : CspProviderFlags.UseMachineKeyStore);
+			var keyProvInfo = (CRYPT_KEY_PROV_INFO)Marshal.PtrToStructure(safeLocalAllocHandle.DangerousGetHandle(), typeof(CRYPT_KEY_PROV_INFO));
+			parameters.ProviderName = keyProvInfo.pwszProvName;
+			parameters.KeyContainerName = keyProvInfo.pwszContainerName;
+			parameters.ProviderType = (int)keyProvInfo.dwProvType;
+			parameters.KeyNumber = (int)keyProvInfo.dwKeySpec;
+			parameters.Flags = (((keyProvInfo.dwFlags & 0x20) != 32) ? CspProviderFlags.NoFlags : CspProviderFlags.UseMachineKeyStore);
 			safeLocalAllocHandle.Dispose();
 			return true;
 		}

@@ -53,11 +53,11 @@ namespace XmlSigner
                         string s = rk.GetValue(i.ToString("D2")) as string;
                         if (!String.IsNullOrEmpty(s))
                         {
-                            var sssSplits = s.Split('|');
+                            var parts = s.Split('|');
                             items[itemsIndex] = new CertificatesMRUListItem
                             {
-                                Issuer = sssSplits[0],
-                                SerialNumber = sssSplits[1]
+                                Issuer = parts[0],
+                                SerialNumber = parts[1]
                             };
                             itemsIndex++;
                         }
