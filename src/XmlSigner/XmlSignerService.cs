@@ -199,7 +199,7 @@ namespace XmlSigner
 			{
 				if (Configuration.SingleInstanceInstallation)
 				{
-					return new XmlSignerPort { port = 1235 };
+					return new XmlSignerPort { port = Core.PortManager.PORT_1235 };
 				}
 				else
 				{

@@ -80,7 +80,7 @@ namespace XmlSigner
 				}
 				else
 				{
-					port = 1235;
+					port = PortManager.PORT_1235;
 				}
 
 				context = new CustomApplicationContext();

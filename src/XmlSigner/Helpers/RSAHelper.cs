@@ -28,9 +28,9 @@ namespace XmlSigner
 				throw new CryptographicException(Marshal.GetLastWin32Error());
 			}
 			parameters.ProviderName = provName;
-			if (provName == "Microsoft Enhanced RSA and AES Cryptographic Provider" || provName == "Microsoft Enhanced RSA and AES Cryptographic Provider (Prototype)")
+			if (provName == _providerName || provName == _providerNameXP)
 			{
-				parameters.ProviderType = 24;
+				parameters.ProviderType = (int)ProviderType.PROV_RSA_AES;
 			}
 			else
 			{
@@ -45,10 +45,10 @@ namespace XmlSigner
 
 		public static string GetEnhancedCSPName()
 		{
-			string result = "Microsoft Enhanced RSA and AES Cryptographic Provider";
+			string result = _providerName;
 			if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major == 5 && Environment.OSVersion.Version.Minor == 1 && Environment.Version.Major == 2)
 			{
-				result = "Microsoft Enhanced RSA and AES Cryptographic Provider (Prototype)";
+				result = _providerNameXP;
 			}
 			return result;
 		}

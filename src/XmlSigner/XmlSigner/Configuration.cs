@@ -23,7 +23,7 @@ namespace XmlSigner
                     PortRangeEnd = (int)rk.GetValue(@"PortRangeTo", -1);
                     ShutdownAfterEachSignature = (int)rk.GetValue(@"ShutdownAfterEachSignature", -1) == 1;
 
-                    if (SingleInstanceInstallation && PortRangeStart != -1 && PortRangeEnd != -1 || !SingleInstanceInstallation && (PortRangeStart == -1 || PortRangeEnd == -1 || PortRangeStart <= 1235 || PortRangeStart > PortRangeEnd || PortRangeEnd - PortRangeStart > 31))
+                    if (SingleInstanceInstallation && PortRangeStart != -1 && PortRangeEnd != -1 || !SingleInstanceInstallation && (PortRangeStart == -1 || PortRangeEnd == -1 || PortRangeStart <= Core.PortManager.PORT_1235 || PortRangeStart > PortRangeEnd || PortRangeEnd - PortRangeStart > 31))
                     {
                         _ = MessageBox.Show(Resources.PortManager_Wrong_Configuration, Resources.Program_Main_XmlSigner___error, MessageBoxButtons.OK, MessageBoxIcon.Hand);
                         ConfigurationError = true;
