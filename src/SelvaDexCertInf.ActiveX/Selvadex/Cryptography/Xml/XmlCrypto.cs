@@ -26,7 +26,7 @@ namespace Selvadex.ActiveX
                 {
                     DigestMethod = @"http://www.w3.org/2001/04/xmlenc#sha256",
                     SignatureMethod = @"http://www.w3.org/2001/04/xmldsig-more#rsa-sha256",
-                    DeformaterType = typeof (RSAPKCS1SHA256SignatureDescription)
+                    SignatureDescriptionType = typeof (RSAPKCS1SHA256SignatureDescription)
                 }
             },
             {
@@ -34,7 +34,7 @@ namespace Selvadex.ActiveX
                 {
                     DigestMethod = @"http://www.w3.org/2001/04/xmlenc#sha256",
                     SignatureMethod = @"http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha256",
-                    DeformaterType = typeof (Ecdsa256SignatureDescription)
+                    SignatureDescriptionType = typeof (Ecdsa256SignatureDescription)
                 }
             },
             {
@@ -42,7 +42,7 @@ namespace Selvadex.ActiveX
                 {
                     DigestMethod = @"http://www.w3.org/2001/04/xmldsig-more#sha384",
                     SignatureMethod = @"http://www.w3.org/2001/04/xmldsig-more#rsa-sha384",
-                    DeformaterType = typeof (RSAPKCS1SHA384SignatureDescription)
+                    SignatureDescriptionType = typeof (RSAPKCS1SHA384SignatureDescription)
                 }
             },
             {
@@ -50,7 +50,7 @@ namespace Selvadex.ActiveX
                 {
                     DigestMethod = @"http://www.w3.org/2001/04/xmldsig-more#sha384",
                     SignatureMethod = @"http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha384",
-                    DeformaterType = typeof (Ecdsa384SignatureDescription)
+                    SignatureDescriptionType = typeof (Ecdsa384SignatureDescription)
                 }
             },
             {
@@ -58,7 +58,7 @@ namespace Selvadex.ActiveX
                 {
                     DigestMethod = @"http://www.w3.org/2001/04/xmlenc#sha512",
                     SignatureMethod = @"http://www.w3.org/2001/04/xmldsig-more#rsa-sha512",
-                    DeformaterType = typeof (RSAPKCS1SHA512SignatureDescription)
+                    SignatureDescriptionType = typeof (RSAPKCS1SHA512SignatureDescription)
                 }
             },
             {
@@ -66,7 +66,7 @@ namespace Selvadex.ActiveX
                 {
                     DigestMethod = @"http://www.w3.org/2001/04/xmlenc#sha512",
                     SignatureMethod = @"http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha512",
-                    DeformaterType = typeof (Ecdsa512SignatureDescription)
+                    SignatureDescriptionType = typeof (Ecdsa512SignatureDescription)
                 }
             }
         };
@@ -75,7 +75,7 @@ namespace Selvadex.ActiveX
         {
             public string DigestMethod { get; set; }
             public string SignatureMethod { get; set; }
-            public Type DeformaterType { get; set; }
+            public Type SignatureDescriptionType { get; set; }
         }
 
         static XmlCrypto()
@@ -88,8 +88,8 @@ namespace Selvadex.ActiveX
         {
             foreach (var uri in SignatureAlgorithmUris.Values)
             {
-                if (uri.DeformaterType != null)
-                    CryptoConfig.AddAlgorithm(uri.DeformaterType, uri.SignatureMethod);
+                if (uri.SignatureDescriptionType != null)
+                    CryptoConfig.AddAlgorithm(uri.SignatureDescriptionType, uri.SignatureMethod);
             }
 
             _initDone = true;
